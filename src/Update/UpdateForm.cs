@@ -81,7 +81,7 @@ namespace Update
                 // A Progress of 42 with StatusMsg "done" shows as "42% done".
                 if (updateThread.m_UpdateInfo[i].listViewIdx != NOT_SELECTED)
                 {
-                    UpdateListViewLine(updateThread.m_UpdateInfo[i].listViewIdx, String.Format("{0:d}% {1:s}", updateThread.m_UpdateInfo[i].Progress, updateThread.m_UpdateInfo[i].StatusMsg), updateThread.m_UpdateInfo[i].Progress);
+                    UpdateListViewLine(updateThread.m_UpdateInfo[i].listViewIdx, String.Format("{0:d}% {1:s}", updateThread.m_UpdateInfo[i].Progress, updateThread.m_UpdateInfo[i].StatusMsg), (int)updateThread.m_UpdateInfo[i].Progress);
                 }
             }
         }

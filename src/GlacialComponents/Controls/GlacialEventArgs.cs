@@ -13,6 +13,34 @@ namespace GlacialComponents.Controls
 
 	#endregion
 
+	#region Event Args
+
+	/// <summary>
+	/// Carries what has changed from a column, item or sub-item to its list.
+	/// </summary>
+	public class ChangedEventArgs : EventArgs
+	{
+		/// <summary>What has changed.</summary>
+		public ChangedTypes ChangedType;
+		/// <summary>The column that changed, or null.</summary>
+		public GLColumn Column;
+		/// <summary>The item that changed, or null.</summary>
+		public GLItem Item;
+		/// <summary>The sub-item that changed, or null.</summary>
+		public GLSubItem SubItem;
+
+		/// <summary>Constructor.</summary>
+		public ChangedEventArgs( ChangedTypes ctType, GLColumn column, GLItem item, GLSubItem subItem )
+		{
+			ChangedType = ctType;
+			Column = column;
+			Item = item;
+			SubItem = subItem;
+		}
+	}
+
+	#endregion
+
 	#region Enumerations
 
 	/// <summary>Identifies what has changed.</summary>
