@@ -554,6 +554,8 @@ namespace Update
             updateState = UpdateState.Started;
 
 
+            // A run that ended in an error state left the port open.
+            serialDevicePort.Instance.closePort();
             // Retries opening the port every 100 ms until it succeeds or the user cancels.
             while (!bCancel)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using GlacialComponents.Controls;
 using Xunit;
@@ -71,6 +72,134 @@ namespace Update.Tests
                     Forms.Close(form);
                 }
             }
+        }
+        [Fact]
+        public void BoardFilterKeepsOnlyTheNamedBoards()
+        {
+            using (StandIn device = new StandIn())
+            {
+                UpdateForm form = Forms.Open("--boards", "11", "p1");
+                try
+                {
+                    Assert.Single(Forms.Get<GlacialList>(form, "lvUpdateInfo").Items);
+                    Start(form);
+                    Assert.True(Forms.WaitFor(() => Forms.Info(form) == string.Format(Properties.Resources.updateSuccessfulStr, 1, 1), 60), Forms.Info(form));
+                    Assert.NotEmpty(device.Recorded("board_0B.bin"));
+                    Assert.Empty(device.Recorded("board_0C.bin"));
+                    Assert.Empty(device.Recorded("flash_D.bin"));
+                }
+                finally
+                {
+                    Forms.Close(form);
+                }
+            }
+
+            UpdateForm empty = Forms.Open("--auto", "--boards", "99");
+            Assert.Equal(2, Environment.ExitCode);
+            Forms.Close(empty);
+        }
+
+        [Fact]
+        public void CancelWhileTheDeviceIsSwitchedOff()
+        {
+            using (StandIn device = new StandIn("--off"))
+            {
+                UpdateForm form = Forms.Open();
+                try
+                {
+                    Start(form);
+                    Assert.True(Forms.WaitFor(() => Forms.Info(form) == Properties.Resources.switchDeviceStr, 10), Forms.Info(form));
+                    Forms.Get<UpdateThread>(form, "updateThread").Cancel();
+                    Assert.True(Forms.WaitFor(() => Forms.Info(form) == Properties.Resources.userCancelStr, 10), Forms.Info(form));
+                    Assert.Equal(3, Environment.ExitCode);
+                    Assert.True(Forms.Get<Button>(form, "btnStart").Enabled);
+                }
+                finally
+                {
+                    Forms.Close(form);
+                }
+            }
+        }
+
+        [Fact]
+        public void TargetThatStopsAnsweringDuringTheTransfer()
+        {
+            using (StandIn device = new StandIn("--boards 11,12"))
+            {
+                UpdateForm form = Forms.Open();
+                try
+                {
+                    bool switchedOff = false;
+                    // Runs on the update thread before the next block is sent.
+                    Forms.Get<UpdateThread>(form, "updateThread").UpdateStateEvent += state =>
+                    {
+                        if (!switchedOff && device.Recorded("board_0C.bin").Length > 0)
+                        {
+                            switchedOff = true;
+                            device.SwitchOff();
+                            System.Threading.Thread.Sleep(300);
+                        }
+                    };
+                    Start(form);
+                    Assert.True(Forms.WaitFor(() => Forms.Info(form) == Properties.Resources.targetNotRespondingStr, 30), Forms.Info(form));
+                    Assert.True(Forms.Get<Button>(form, "btnStart").Enabled);
+                    Assert.Equal(34, device.Recorded("board_0C.bin").Length);
+                }
+                finally
+                {
+                    Forms.Close(form);
+                }
+            }
+        }
+
+        [Fact]
+        public void UpdateFileRefusesUnknownVersionsAndBrokenEntries()
+        {
+            string version;
+            UpdateFile.UPDATEFILE_VERSION fileVersion;
+            UpdateFile file = new UpdateFile(Encoding.ASCII.GetBytes("Firmwareupdate-Fileformat-V9.99\r\n01"));
+            Assert.True(file.GetFileVersion(out version, out fileVersion));
+            Assert.Equal("V9.99", version);
+            Assert.Equal(UpdateFile.UPDATEFILE_VERSION.NR_OF_VALID_VERSIONS, fileVersion);
+
+            string head = "Firmwareupdate-Fileformat-V1.01\r\n010BVideo\r\n";
+            Assert.True(Positions(head + "0B0000FEFF00000002\x00\x00" + "00"));
+            // another board id, an unknown type, the compression bit with a flash file is fine but
+            // a payload longer than the file is not
+            Assert.False(Positions(head + "0C0000FEFF00000002\x00\x00" + "00"));
+            Assert.False(Positions(head + "0B0000123400000002\x00\x00" + "00"));
+            Assert.False(Positions(head + "0B0000FEFF00000099\x00\x00" + "00"));
+        }
+
+        private static bool Positions(string content)
+        {
+            string version;
+            UpdateFile.UPDATEFILE_VERSION fileVersion;
+            UpdateFile file = new UpdateFile(Encoding.ASCII.GetBytes(content));
+            UpdateConfig.UpdatesStruct update = new UpdateConfig.UpdatesStruct(0);
+            file.GetFileVersion(out version, out fileVersion);
+            Assert.Equal(1UL, file.GetNrOfAppl());
+            Assert.True(file.ReadUpdateStruct(ref update));
+            Assert.Equal("Video", update.Description);
+            return file.ReadUpdatePosition(ref update) && file.GetBoardId() == 0;
+        }
+
+        [Fact]
+        public void BoardFilterConditions()
+        {
+            Assert.Equal(new[] { 0x0B }, Filtered("--boards", "11", "p2"));
+            Assert.Equal(new[] { 0x0B, 0x0B }, Filtered("--boards", "11", "p1", "p2"));
+            Assert.Equal(new[] { 0x0B, 0x0B }, Filtered("--boards", "11"));
+            Assert.Equal(new int[0], Filtered("--boards", "12", "p2"));
+            Assert.Equal(new[] { 0x0A, 0x0C }, Filtered("--boards", "x", "12", "10", "p1"));
+        }
+
+        private static int[] Filtered(params string[] args)
+        {
+            UpdateForm form = Forms.Open(args);
+            UpdateConfig config = Forms.Get<UpdateConfig>(form, "m_UpdateConfig");
+            Forms.Close(form);
+            return config.m_Updates.Take(config.m_NrOfUpdates).Select(u => u.BoardID).ToArray();
         }
     }
 }
