@@ -7,7 +7,8 @@ protocol); 0xA4 puts it into the boot loader and 0xA2 restarts it into the line 
 It answers what UpdateThread, serialDevicePort and QuavinoProtocol ask (shared/NOTES.md) and
 records in the record folder: log.txt (every line received), board_XX.bin (the acknowledged
 AVR blocks of board XX), announced.txt (board ids announced with 0xA6) and flash_N.bin (each
-flash file written, decoded, named by its letter). SIGUSR1 switches it off: it answers nothing.
+flash file written, decoded, named by its letter). Its configuration is what :R took from
+file T, and its OSD snapshot (:S) is its file S. SIGUSR1 switches it off: it answers nothing.
 SIGTERM stops it.
 
 usage: device.py LINK [--record DIR] [--boards 11,12] [--off] [--type VSQ] [--address 0k]
@@ -221,13 +222,15 @@ class Device:
         if text == ":S":
             self.files["T"] = self.files.get("S", b"")
             return "A"
+        if text in ("A", "N"):
+            return None
         if text[:1] in ("R", "W") and text[1:2].isdigit() or text[:2] in ("RI", "WI"):
             return self.register(text)
         return "A"
 
     def register(self, text):
         if text[1] == "I":
-            key, length, data = text[1:8], int(text[8]), text[9:]
+            key, length, data = text[1:9], int(text[9]), text[10:]
         else:
             key, length, data = text[1:6], DIGITS.index(text[6]), text[7:]
         if text[0] == "W":

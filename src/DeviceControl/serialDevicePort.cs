@@ -313,6 +313,9 @@ namespace DeviceControl
 			int header_len = buffer.Length;
 			serialPort.WriteLine (buffer);
 			string line = ReadLine ();
+			// ReadAnswer leaves the line end of its answer behind.
+			while (line == "")
+				line = ReadLine ();
 			if (line != null) {
 				// The reply must echo the request header and then carry exactly 2*len hex digits,
 				// such as "R2501a4" plus 8 digits for len 4.

@@ -436,8 +436,8 @@ namespace DrabeLix
                   "", out RxStr)
                  )
                 {
-                    // Both "AMTDTVMA" and "AMTDTVM9" map to VMatchC9. Any other "AMTDT" reply
-                    // yields DeviceUnkown but still returns true.
+                    // "AMTDTVMA" maps to VMatchMainDev and "AMTDTVM9" to VMatchC9. Any other
+                    // "AMTDT" reply yields DeviceUnkown but still returns true.
                     if (RxStr.Length > 1 && RxStr.StartsWith("AMTDT"))
                     {
                         if (RxStr.Equals("AMTDTVSQ"))
@@ -446,7 +446,7 @@ namespace DrabeLix
                         }
                         else if (RxStr.Equals("AMTDTVMA"))
                         {
-                            DeviceType = ComDevices.VMatchC9;
+                            DeviceType = ComDevices.VMatchMainDev;
                         }
                         else if (RxStr.Equals("AMTDTVM9"))
                         {
