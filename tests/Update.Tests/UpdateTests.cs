@@ -144,6 +144,13 @@ namespace Update.Tests
                     Assert.True(Forms.WaitFor(() => Forms.Info(form) == Properties.Resources.targetNotRespondingStr, 30), Forms.Info(form));
                     Assert.True(Forms.Get<Button>(form, "btnStart").Enabled);
                     Assert.Equal(34, device.Recorded("board_0C.bin").Length);
+
+                    // A new run opens the port again and waits for the boot loader.
+                    Start(form);
+                    Assert.True(Forms.WaitFor(() => Forms.Info(form) == Properties.Resources.switchDeviceStr, 10), Forms.Info(form));
+                    System.Threading.Thread.Sleep(500);
+                    Forms.Get<UpdateThread>(form, "updateThread").Cancel();
+                    Assert.True(Forms.WaitFor(() => Forms.Info(form) == Properties.Resources.userCancelStr, 10), Forms.Info(form));
                 }
                 finally
                 {
