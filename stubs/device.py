@@ -83,6 +83,8 @@ class Device:
         self.boards = None if args.boards is None else {int(b, 0) for b in args.boards.split(",")}
         self.off = args.off
         self.boot_loader = False
+        self.board = None
+        self.after_id = False
         self.files = {}
         self.registers = {}
         self.serial = ""
@@ -169,7 +171,7 @@ class Device:
             self.send(b"\x11")
         elif b == 0xA2:
             self.boot_loader = False
-        elif b == 0xFF and getattr(self, "after_id", False):
+        elif b == 0xFF and self.after_id:
             self.read()
             self.send(b"\x11")
         elif self.board is not None:

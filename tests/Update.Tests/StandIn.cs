@@ -99,7 +99,7 @@ namespace Update.Tests
             return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
         }
 
-        /// <summary>Puts the stand-in's COM7 into the port list, as Windows would, and presses Start.</summary>
+        /// <summary>Puts the stand-in's COM7 into the port list, as Windows would, and selects it.</summary>
         public static void SelectStandIn(UpdateForm form)
         {
             ComboBox ports = Get<ComboBox>(form, "cbComPort");
