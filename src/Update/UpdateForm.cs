@@ -256,6 +256,7 @@ namespace Update
         private int FilterUpdates(int nrOfUpdates)
         {
             int usedUpdates = 0;
+            int lastUsedIdx = NOT_SELECTED;
             for (int i = 0; i < nrOfUpdates; i++)
             {
                 for (int j = 0; j < boardIds.Count; j++)
@@ -304,6 +305,12 @@ namespace Update
                                 {
                                     m_UpdateConfig.m_Updates[usedUpdates] = m_UpdateConfig.m_Updates[i];
                                 }
+                                // An alternative keeps its row link only when its predecessor was kept.
+                                if (m_UpdateConfig.m_Updates[usedUpdates].identicalWithId != NOT_SELECTED)
+                                {
+                                    m_UpdateConfig.m_Updates[usedUpdates].identicalWithId = (m_UpdateConfig.m_Updates[usedUpdates].identicalWithId == lastUsedIdx) ? usedUpdates - 1 : NOT_SELECTED;
+                                }
+                                lastUsedIdx = i;
                                 usedUpdates++;
                             }
                             // Only the first id in boardIds that equals this BoardID is evaluated.

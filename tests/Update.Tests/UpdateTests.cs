@@ -76,16 +76,19 @@ namespace Update.Tests
         [Fact]
         public void BoardFilterKeepsOnlyTheNamedBoards()
         {
-            using (StandIn device = new StandIn())
+            using (StandIn device = new StandIn("--boards 12"))
             {
-                UpdateForm form = Forms.Open("--boards", "11", "p1");
+                UpdateForm form = Forms.Open("--boards", "12");
                 try
                 {
-                    Assert.Single(Forms.Get<GlacialList>(form, "lvUpdateInfo").Items);
+                    GlacialList list = Forms.Get<GlacialList>(form, "lvUpdateInfo");
+                    Assert.Single(list.Items);
+                    Assert.Equal("Console firmware", list.Items[0].SubItems[0].Text);
                     Start(form);
                     Assert.True(Forms.WaitFor(() => Forms.Info(form) == string.Format(Properties.Resources.updateSuccessfulStr, 1, 1), 60), Forms.Info(form));
-                    Assert.NotEmpty(device.Recorded("board_0B.bin"));
-                    Assert.Empty(device.Recorded("board_0C.bin"));
+                    Assert.Equal(0, Environment.ExitCode);
+                    Assert.Equal(Payload(Forms.Get<UpdateConfig>(form, "m_UpdateConfig").m_Updates[0]), device.Recorded("board_0C.bin"));
+                    Assert.Empty(device.Recorded("board_0B.bin"));
                     Assert.Empty(device.Recorded("flash_D.bin"));
                 }
                 finally
