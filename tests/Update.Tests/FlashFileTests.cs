@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using DeviceControl;
 using DrabeLix;
 using Xunit;
@@ -18,27 +19,15 @@ namespace Update.Tests
                 .Concat(Enumerable.Repeat((byte)0x3C, 300)).ToArray();
         }
 
-        private static void SendFile(string method, string suffix, char name, byte[] expected)
+        private static void SendFile(UpdateForm form, StandIn device, string method, string suffix, char name, byte[] expected)
         {
-            using (StandIn device = new StandIn())
-            {
-                string path = Path.Combine(Environment.CurrentDirectory, "file" + suffix);
-                File.WriteAllBytes(path, Source());
-                UpdateForm form = Forms.Open();
-                try
-                {
-                    Forms.SelectStandIn(form);
-                    Forms.Call(form, method, path);
-                    Assert.True(Forms.WaitFor(() => Forms.Info(form) == string.Format(Properties.Resources.updateSuccessfulStr, 1, 1), 60), Forms.Info(form));
-                    Assert.Equal(expected, device.Recorded("flash_" + name + ".bin"));
-                    Assert.Equal("08\n", System.Text.Encoding.ASCII.GetString(device.Recorded("announced.txt")));
-                    Assert.Contains("?WS" + expected.Length.ToString("x6") + name + "\n", device.Log);
-                }
-                finally
-                {
-                    Forms.Close(form);
-                }
-            }
+            string path = Path.Combine(Environment.CurrentDirectory, "file" + suffix);
+            File.WriteAllBytes(path, Source());
+            Forms.Get<TextBox>(form, "tbInfo").Text = "";
+            Forms.Call(form, method, path);
+            Assert.True(Forms.WaitFor(() => Forms.Info(form) == string.Format(Properties.Resources.updateSuccessfulStr, 1, 1), 60), Forms.Info(form));
+            Assert.Equal(expected, device.Recorded("flash_" + name + ".bin"));
+            Assert.Contains("?WS" + expected.Length.ToString("x6") + name + "\n", device.Log);
         }
 
         private static byte Reverse(byte b)
@@ -52,15 +41,23 @@ namespace Update.Tests
         }
 
         [Fact]
-        public void FpgaFileIsWrittenAsFileFWithItsBitsReversed()
+        public void FpgaThenFontsFileThroughOneFormAndOneDevice()
         {
-            SendFile("UpdateFPGA", ".rbf", 'F', Source().Select(Reverse).ToArray());
-        }
-
-        [Fact]
-        public void FontsFileIsWrittenAsFileAAsItIs()
-        {
-            SendFile("UpdateFonts", ".bin", 'A', Source());
+            using (StandIn device = new StandIn())
+            {
+                UpdateForm form = Forms.Open();
+                try
+                {
+                    Forms.SelectStandIn(form);
+                    SendFile(form, device, "UpdateFPGA", ".rbf", 'F', Source().Select(Reverse).ToArray());
+                    SendFile(form, device, "UpdateFonts", ".bin", 'A', Source());
+                    Assert.Equal("08\n08\n", System.Text.Encoding.ASCII.GetString(device.Recorded("announced.txt")));
+                }
+                finally
+                {
+                    Forms.Close(form);
+                }
+            }
         }
 
         [Fact]
