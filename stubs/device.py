@@ -9,9 +9,11 @@ records in the record folder: log.txt (every line received), board_XX.bin (the a
 AVR blocks of board XX), announced.txt (board ids announced with 0xA6) and flash_N.bin (each
 flash file written, decoded, named by its letter). Its configuration is what :R took from
 file T, and its OSD snapshot (:S) is its file S. SIGUSR1 switches it off: it answers nothing.
-SIGTERM stops it.
+SIGTERM stops it. --no-ready: its boot loader does not answer 0xA3; --reject MTSS,MTVV: it
+answers N to the lines that start so.
 
 usage: device.py LINK [--record DIR] [--boards 11,12] [--off] [--type VSQ] [--address 0k]
+                 [--no-ready] [--reject MTSS,MTVV]
 """
 import argparse, os, select, signal, sys, tty
 
@@ -148,7 +150,8 @@ class Device:
         if b == 0xA4:
             self.send(b"\x11")
         elif b == 0xA3:
-            self.send(b"\x88")
+            if not self.args.no_ready:
+                self.send(b"\x88")
         elif b == 0xA5:
             board = self.read()
             self.read()
@@ -196,6 +199,8 @@ class Device:
             self.send((header + answer + "\r\n").encode("latin-1"))
 
     def answer(self, text):
+        if self.args.reject and text.startswith(tuple(self.args.reject.split(","))):
+            return "N"
         if text == "MTDT":
             return "AMTDT" + self.args.type
         if text == "MTVV":
@@ -274,6 +279,8 @@ def main():
     parser.add_argument("--off", action="store_true", help="switched off: answers nothing")
     parser.add_argument("--type", default="VSQ", help="device type answer: VSQ, VMA or VM9")
     parser.add_argument("--address", default="", help="own address for addressed frames, e.g. 0k")
+    parser.add_argument("--no-ready", action="store_true", help="the boot loader does not answer 0xA3")
+    parser.add_argument("--reject", default="", help="answer N to lines starting so, e.g. MTSS,MTVV")
     args = parser.parse_args()
     device = Device(args)
 
