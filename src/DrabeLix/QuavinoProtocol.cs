@@ -560,7 +560,8 @@ namespace DrabeLix
         {
           if (answer.Length > 0)
           {
-            return IsMsgCmdAck(answer);
+            // A single 'N' or 'U' rejects the serial number.
+            return answer[0] == ACK;
           }
         }
 
@@ -682,8 +683,9 @@ namespace DrabeLix
             string q_ver = ""; 
             string q_BootLdrVer = "" ;
             CmdGetVBoardVersion(ref q_ver, ref q_BootLdrVer, 2000);
-            // Mk1 has two-digit version number, Mk2 has three-digit version number
-            if (q_ver[0] < '3')
+            // Mk1 has two-digit version number, Mk2 has three-digit version number; no version
+            // answer also means the old Mk1 firmware
+            if (q_ver.Length == 0 || q_ver[0] < '3')
               return QuadRelease.isQuadMk1;
             else if (q_ver[0] == '3')
               return QuadRelease.isQuadMk2;
@@ -1379,12 +1381,14 @@ namespace DrabeLix
                     IsLogMsg = true;
 
                     // A command sent without a handler waits on its waitEvent. Any reply seen here
-                    // can end that wait, whichever command it answers.
-                    if (PendingCmd != null)
+                    // can end that wait, whichever command it answers. SendProc may reset
+                    // PendingCmd meanwhile, so it is read once.
+                    SendObj pendingCmd = PendingCmd;
+                    if (pendingCmd != null)
                     {
-                        if (PendingCmd.handler == null)
+                        if (pendingCmd.handler == null)
                         {
-                            string TxStr = new string(PendingCmd.data.ToCharArray());
+                            string TxStr = new string(pendingCmd.data.ToCharArray());
 
                             // The stored command still carries the dest+src header. Stripping it
                             // with the send-side offset exposes the command letter for the
@@ -1397,8 +1401,8 @@ namespace DrabeLix
                             {
                                 // A non-ack reply records its own letter ('N' or 'U'). An echoed
                                 // reply is recorded as 'A'.
-                                PendingCmd.CmdResult = IsMsgCmdAck(RxStr) ? RxStr[0] : AckStr[0];
-                                if (PendingCmd.CmdResult != AckStr[0])
+                                pendingCmd.CmdResult = IsMsgCmdAck(RxStr) ? RxStr[0] : AckStr[0];
+                                if (pendingCmd.CmdResult != AckStr[0])
                                 {
                                     // A rejected reply is not queued for the caller, so SendProc
                                     // can retry. After the last attempt SendProc queues the result
@@ -1406,7 +1410,7 @@ namespace DrabeLix
                                     IsLogMsg = false;
                                 }
 
-                                PendingCmd.waitEvent.Set();
+                                pendingCmd.waitEvent.Set();
 
                             }
                         }

@@ -70,6 +70,13 @@ namespace Update.Tests
                     Assert.Equal(QuavinoProtocol.QuadRelease.isNoQuadConnected, protocol.getQuadRelease());
                 }, Own, "--type", answer);
             }
+
+            // A device that rejects the serial number and an old Quad without a version answer
+            WithProtocol((protocol, device) =>
+            {
+                Assert.False(protocol.CmdSetSerialNumber("SN4711", 1000));
+                Assert.Equal(QuavinoProtocol.QuadRelease.isQuadMk1, protocol.getQuadRelease());
+            }, Own, "--reject", "MTSS,MTVV");
         }
 
         [Fact]
