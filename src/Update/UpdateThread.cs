@@ -554,8 +554,6 @@ namespace Update
             updateState = UpdateState.Started;
 
 
-            // A run that ended in an error state left the port open.
-            serialDevicePort.Instance.closePort();
             // Retries opening the port every 100 ms until it succeeds or the user cancels.
             while (!bCancel)
             {
@@ -592,6 +590,7 @@ namespace Update
                         updateState = UpdateState.Cancelled;
                         return;
                     case DOWNLINK_ANSWERS.ERR_OK:
+                        serialDevicePort.Instance.closePort();
                         updateState = UpdateState.TargetNotResponding;
                         return;
                     default:
@@ -617,8 +616,7 @@ namespace Update
             for(;;)
             {
 
-                // Written before the end check, so the slot at index selUpd.Nr is touched too.
-                m_UpdateInfo[applIdx].listViewIdx = listViewPos;
+                if (applIdx < selUpd.Nr) m_UpdateInfo[applIdx].listViewIdx = listViewPos;
                 if (applIdx == selUpd.Nr)
                 {
                     // After a reboot, the targets have already received CMD_END in RebootDevices.
@@ -693,7 +691,7 @@ namespace Update
                         serialDevicePort.Instance.Write(buf,2);
                         if (bCancel)
                         {
-                            updateState = UpdateState.Finished;
+                            updateState = UpdateState.Cancelled;
                             return;
                         }
                     } while ((procAnswer=TestTargetAnswer(ref TimeoutCnt))==DOWNLINK_ANSWERS.ERR_CRC);
@@ -858,6 +856,8 @@ namespace Update
                                 break;
                             case DOWNLINK_ANSWERS.ERR_CANCEL_UPDATE:
                                 // TestTargetAnswer has already set the failing state.
+                                if (rebootDone) protocol.Stop();
+                                serialDevicePort.Instance.closePort();
                                 return;
                         }
                     }
@@ -882,7 +882,7 @@ namespace Update
                 // An entry with identicalWithId other than -1 is an alternative to the one just
                 // processed and shares its list row. After a success it is skipped and hidden.
                 // After a failure the failed row is hidden and the alternative is tried.
-                if (config.m_Updates[selUpd.Idx[applIdx]].identicalWithId == -1)
+                if (applIdx == selUpd.Nr || config.m_Updates[selUpd.Idx[applIdx]].identicalWithId == -1)
                 {
                     listViewPos++;
                     if (NrOfIdenticalTargets!=0) NrOfTargetsToUpdate+=NrOfIdenticalTargets;
@@ -988,7 +988,7 @@ namespace Update
                     break;
                 }
             }
-            if (cntr < 20 && !bCancel)
+            if (cntr <= 20 && !bCancel)
             {
                 m_UpdateInfo[applIdx].StatusMsg = "";
                 return true;

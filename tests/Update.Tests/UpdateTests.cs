@@ -1,8 +1,11 @@
 using System;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
+using DeviceControl;
 using GlacialComponents.Controls;
 using Xunit;
 
@@ -159,6 +162,55 @@ namespace Update.Tests
                 {
                     Forms.Close(form);
                 }
+            }
+        }
+
+        [Fact]
+        public void BootLoaderThatNeverGetsReadyLeavesThePortClosed()
+        {
+            using (StandIn device = new StandIn("--no-ready"))
+            {
+                UpdateForm form = Forms.Open();
+                try
+                {
+                    Start(form);
+                    Assert.True(Forms.WaitFor(() => Forms.Info(form) == Properties.Resources.targetNotRespondingStr, 30), Forms.Info(form));
+                    Assert.False(Forms.Get<SerialPort>(serialDevicePort.Instance, "serialPort").IsOpen);
+                }
+                finally
+                {
+                    Forms.Close(form);
+                }
+            }
+        }
+
+        [Fact]
+        public void TenEntriesInOneRun()
+        {
+            using (StandIn device = new StandIn())
+            {
+                // as UpdateFPGA builds its one entry, ten AVR entries of one block each
+                byte[] block = { 0x00, 0x02, 0xC0, 0xDE };
+                UpdateConfig config = new UpdateConfig();
+                UpdateConfig.UpdateIdxStruct selection = new UpdateConfig.UpdateIdxStruct(10);
+                MemoryStream stream = new MemoryStream();
+                for (int i = 0; i < 10; i++)
+                {
+                    config.m_Updates[i].BoardID = 0x0C;
+                    config.m_Updates[i].Flags = UpdateConfig.AVR;
+                    config.m_Updates[i].Startpos = stream.Length;
+                    config.m_Updates[i].Size = block.Length;
+                    selection.Idx[i] = i;
+                    stream.Write(block, 0, block.Length);
+                }
+                UpdateThread thread = new UpdateThread();
+                ManualResetEvent finished = new ManualResetEvent(false);
+                thread.UpdateStateEvent += state => { if (state == UpdateThread.UpdateState.Finished) finished.Set(); };
+                thread.Start(7, config, selection, 0, stream);
+                Assert.True(finished.WaitOne(30000));
+                Assert.Equal(UpdateThread.UpdateResult.Success, thread.Result);
+                Assert.Equal(10UL, thread.NrOfUpdatedTargets);
+                Assert.Equal(Enumerable.Repeat(block, 10).SelectMany(b => b).ToArray(), device.Recorded("board_0C.bin"));
             }
         }
 
