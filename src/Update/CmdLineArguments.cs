@@ -30,6 +30,8 @@ namespace Update
 
             foreach (string Arg in Args) {
                 Parts = Spliter.Split(Arg, 3);
+                // Only a leading "-", "--" or "/" makes a switch, so "C:\fpga.rbf" is a value.
+                if (Parts[0].Length > 0) Parts = new string[] { Arg };
 
                 switch (Parts.Length) {
                     // Found a value (for the last parameter) -or- No splitting took place

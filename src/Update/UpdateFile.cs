@@ -96,7 +96,7 @@ namespace Update
 			// The header is read in one block of up to 80 bytes. Buffer needs one extra byte for
 			// the terminator.
 			ret = ReadAndEvaluateLine(Buffer, 0, 80, UPDATEFILE_ID);
-			if (ret > stream.Length) return false;
+			if (ret < 0 || ret > stream.Length) return false;
 
 			// The version text starts right after the ID and runs up to the CR, e.g. "V1.02".
 			stream.Seek(UPDATEFILE_ID.Length, SeekOrigin.Begin);

@@ -162,6 +162,7 @@ namespace Update
                             if (!m_updateFile.ReadUpdateStruct(ref upd))
                             {
                                 ErrorFileformat();
+                                return false;
                             }
                             if (i != 0)
                             {

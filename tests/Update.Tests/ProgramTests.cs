@@ -64,12 +64,13 @@ namespace Update.Tests
         [Fact]
         public void CommandLineArgumentsRules()
         {
-            CmdLineArguments arguments = new CmdLineArguments(new[] { "--port=COM3", "stray", "-boards", "11", "\"p1\"", "/auto", "--autoend", "--name:'x y'" });
+            CmdLineArguments arguments = new CmdLineArguments(new[] { "--port=COM3", "stray", "-boards", "11", "\"p1\"", "/auto", "--autoend", "--name:'x y'", "--file", "C:\\fpga.rbf" });
             Assert.Equal(new List<string> { "COM3" }, arguments["port"]);
             Assert.Equal(new List<string> { "11", "\"p1\"" }, arguments["boards"]);
             Assert.Equal(new List<string> { "true" }, arguments["auto"]);
             Assert.Equal(new List<string> { "true" }, arguments["autoend"]);
             Assert.Equal(new List<string> { "x y" }, arguments["name"]);
+            Assert.Equal(new List<string> { "C:\\fpga.rbf" }, arguments["file"]);
             Assert.Null(arguments["stray"]);
             Assert.Null(arguments["Port"]);
         }
