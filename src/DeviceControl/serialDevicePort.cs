@@ -120,8 +120,9 @@ namespace DeviceControl
 		private int ReadAnswer ()
 		{
 			// Starting with '\n' forces at least one read. Leftover CR/LF bytes are skipped, and
-			// -1 is returned after a 3 s timeout.
+			// -1 is returned after a 3 s timeout. The caller's Timeout is restored.
 			int b = '\n'; // without the char, CR and LF are not recognized
+			int timeout = serialPort.ReadTimeout;
 
 			// wait for end of line (allow double \n for the rare case CR+LF are not recognized)
 			while (b == '\n' || b == '\r') {
@@ -130,9 +131,11 @@ namespace DeviceControl
 					b = serialPort.ReadByte ();
 				}
 				catch (TimeoutException) {
+					serialPort.ReadTimeout = timeout;
 					return -1;
 				}
 			}
+			serialPort.ReadTimeout = timeout;
 			return	b;
 		}
 
@@ -157,14 +160,19 @@ namespace DeviceControl
 		public string ReadLine ()
 		{
 			string line = null;
+			int timeout = serialPort.ReadTimeout;
 			try {
-				// On a 3 s timeout the result is null. Other exceptions propagate.
+				// On a 3 s timeout the result is null. Other exceptions propagate. The caller's
+				// Timeout is restored.
 				serialPort.ReadTimeout = 3000;
 				line = serialPort.ReadLine ();
 				int b = serialPort.BytesToRead;
 			}
 			catch (TimeoutException)
 			{}
+			finally {
+				serialPort.ReadTimeout = timeout;
+			}
 
 			int c = serialPort.BytesToRead;
 
