@@ -770,8 +770,8 @@ namespace Update
                     case UpdateThread.UpdateState.Cancelled:
                         tbInfo.Text = Properties.Resources.userCancelStr;
                         EnableButtons(false);
-                        // On cancel and on finish the process exit code is taken from the thread's
-                        // Result.
+                        // On cancel, on finish and on an error the process exit code is taken from
+                        // the thread's Result.
                         Environment.ExitCode = (int)updateThread.Result;
                         break;
 
@@ -793,16 +793,19 @@ namespace Update
                     case UpdateThread.UpdateState.CrcError:
                         tbInfo.Text = Properties.Resources.crcErrorStr;
                         EnableButtons(false);
+                        Environment.ExitCode = (int)updateThread.Result;
                         break;
 
                     case UpdateThread.UpdateState.OtherError:
                         tbInfo.Text = Properties.Resources.wrongAnswerStr;
                         EnableButtons(false);
+                        Environment.ExitCode = (int)updateThread.Result;
                         break;
 
                     case UpdateThread.UpdateState.TargetNotResponding:
                         tbInfo.Text = Properties.Resources.targetNotRespondingStr;
                         EnableButtons(false);
+                        Environment.ExitCode = (int)updateThread.Result;
                         break;
                 }
                 // Progress rows are refreshed after every state change, including Error.

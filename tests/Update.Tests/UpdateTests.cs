@@ -166,7 +166,7 @@ namespace Update.Tests
         }
 
         [Fact]
-        public void BootLoaderThatNeverGetsReadyLeavesThePortClosed()
+        public void BootLoaderThatNeverGetsReady()
         {
             using (StandIn device = new StandIn("--no-ready"))
             {
@@ -176,6 +176,7 @@ namespace Update.Tests
                     Start(form);
                     Assert.True(Forms.WaitFor(() => Forms.Info(form) == Properties.Resources.targetNotRespondingStr, 30), Forms.Info(form));
                     Assert.False(Forms.Get<SerialPort>(serialDevicePort.Instance, "serialPort").IsOpen);
+                    Assert.Equal(4, Environment.ExitCode);
                 }
                 finally
                 {
