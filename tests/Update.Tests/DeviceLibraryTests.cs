@@ -177,6 +177,9 @@ namespace Update.Tests
                 Assert.Equal("A", key);
                 protocol.SendAck();
                 protocol.SendNAck();
+                // The send thread writes them; a raw byte written at the same time fails under Mono
+                // on Linux (EAGAIN on a non-blocking terminal), where Windows queues it.
+                Assert.True(Forms.WaitFor(() => device.Log.EndsWith("A\nN\n"), 5));
                 Assert.False(protocol.CmdOpenDeviceOSD(Own, false, out height, out width));
                 Assert.True(Forms.WaitFor(() => device.Log.EndsWith("CDRM\n"), 5));
                 Assert.Equal("CDX\nCDK1\nCDK2\nA\nN\nCDX\nCDRM\n", device.Log);
