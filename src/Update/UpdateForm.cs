@@ -138,8 +138,8 @@ namespace Update
                 ok = true;
             }
             if(!ok){
-                String zerr = String.Format(Properties.Resources.wrongFileVersionStr, fileVersionOfFileInManifest);
-                MessageBox.Show(this, zerr, "Update", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                String errorText = String.Format(Properties.Resources.wrongFileVersionStr, fileVersionOfFileInManifest);
+                MessageBox.Show(this, errorText, "Update", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
             switch (UpdatefileVersion)
@@ -561,9 +561,9 @@ namespace Update
                 // Builds the same "COMn" form that GetPortNames returns. If no name matches, index
                 // ends equal to Items.Count.
                 String comPortSel = String.Format("COM{0:d}", comPort);
-                foreach (string zep in cbComPort.Items)
+                foreach (string portName in cbComPort.Items)
                 {
-                    if (comPortSel.Equals(zep))
+                    if (comPortSel.Equals(portName))
                     {
                         break;
                     }
@@ -644,10 +644,10 @@ namespace Update
             updSel.Nr++;
             
             //selected com port
-            object zei = cbComPort.SelectedItem;
-            if (zei != null)
+            object selectedPort = cbComPort.SelectedItem;
+            if (selectedPort != null)
             {
-                String comport = zei.ToString();
+                String comport = selectedPort.ToString();
                 // Strips the "COM" prefix, so "COM12" gives port 12. Int16.Parse throws if the
                 // rest is not a number.
                 comport = comport.Substring(3);
@@ -701,10 +701,10 @@ namespace Update
             updSel.Nr++;
 
             //selected com port
-            object zei = cbComPort.SelectedItem;
-            if (zei != null)
+            object selectedPort = cbComPort.SelectedItem;
+            if (selectedPort != null)
             {
-                String comport = zei.ToString();
+                String comport = selectedPort.ToString();
                 comport = comport.Substring(3);
                 int port = Int16.Parse(comport);
 
@@ -841,10 +841,10 @@ namespace Update
         private void btnStart_Click(object sender, EventArgs e)
         {
             //selected com port
-            object zei = cbComPort.SelectedItem;
-            if (zei != null)
+            object selectedPort = cbComPort.SelectedItem;
+            if (selectedPort != null)
             {
-                String comport = zei.ToString();
+                String comport = selectedPort.ToString();
                 comport = comport.Substring(3);
                 int port = Int16.Parse(comport);
 
