@@ -208,7 +208,7 @@ namespace Update
                     // set.
                     if (m_UpdateConfig.m_NrOfUpdates == 0 && autoUpdate)
                     {
-                        Environment.ExitCode = 2;
+                        Environment.ExitCode = (int)UpdateThread.UpdateResult.NotStarted;
                         if (autoEnd)
                         {
                             Close();
@@ -251,8 +251,8 @@ namespace Update
         /// Keeps only the updates whose BoardID appears as a numeric entry in boardIds, compacting
         /// m_Updates in place in original order and returning how many remain. An entry that does
         /// not parse as a number is never matched as an id. Example: with boardIds {"3", "p2",
-        /// "5"}, an update for board 3 is kept only if Flags has bit 8 set, an update for board 5
-        /// is always kept, and all others are dropped.
+        /// "5"}, an update for board 3 is kept only if Flags has FLASH_FILE set, an update for
+        /// board 5 is always kept, and all others are dropped.
         /// </summary>
         private int FilterUpdates(int nrOfUpdates)
         {
@@ -270,8 +270,8 @@ namespace Update
                         if (boardId == m_UpdateConfig.m_Updates[i].BoardID)
                         {
                             // Entries of two or more characters starting with 'p' that directly
-                            // follow the matched id are conditions on it. "p1" needs Flags bit 1
-                            // and "p2" needs Flags bit 8. Any one satisfied condition keeps the
+                            // follow the matched id are conditions on it. "p1" needs the AVR flag
+                            // and "p2" the FLASH_FILE flag. Any one satisfied condition keeps the
                             // update, and with no 'p' entries the update is kept unconditionally.
                             int n2rInfoIndex = j + 1;
                             if (n2rInfoIndex < boardIds.Count && boardIds[n2rInfoIndex].Length > 1 && boardIds[n2rInfoIndex][0] == 'p')
@@ -281,14 +281,14 @@ namespace Update
                                 {
                                     if (boardIds[n2rInfoIndex][1] == '1')
                                     {
-                                        if ((m_UpdateConfig.m_Updates[i].Flags & 1) == 1)
+                                        if ((m_UpdateConfig.m_Updates[i].Flags & UpdateConfig.AVR) == UpdateConfig.AVR)
                                         {
                                             n2rAvailable = true;
                                         }
                                     }
                                     else if (boardIds[n2rInfoIndex][1] == '2')
                                     {
-                                        if ((m_UpdateConfig.m_Updates[i].Flags & 8) == 8)
+                                        if ((m_UpdateConfig.m_Updates[i].Flags & UpdateConfig.FLASH_FILE) == UpdateConfig.FLASH_FILE)
                                         {
                                             n2rAvailable = true;
                                         }
@@ -575,7 +575,7 @@ namespace Update
                 {
                     if (autoUpdate)
                     {
-                        Environment.ExitCode = 5;
+                        Environment.ExitCode = (int)UpdateThread.UpdateResult.InvalidCmd;
                         if (autoEnd)
                         {
                             this.Close();
@@ -632,7 +632,7 @@ namespace Update
             updCfg.m_Updates[0].BoardID = 0x8;
             updCfg.m_Updates[0].Description = "FPGA File";
             updCfg.m_Updates[0].Filename = "F";
-            updCfg.m_Updates[0].Flags = 8;
+            updCfg.m_Updates[0].Flags = UpdateConfig.FLASH_FILE;
             // Size counts the 16-byte prefix, so a 1000-byte file gives a Size of 1016.
             updCfg.m_Updates[0].Size = data.Length;
             // The stream holds only this entry, so it starts at offset 0.
@@ -691,7 +691,7 @@ namespace Update
             updCfg.m_Updates[0].BoardID = 0x8;
             updCfg.m_Updates[0].Description = "Fonts File";
             updCfg.m_Updates[0].Filename = "A";
-            updCfg.m_Updates[0].Flags = 8;
+            updCfg.m_Updates[0].Flags = UpdateConfig.FLASH_FILE;
             updCfg.m_Updates[0].Size = data.Length;
             updCfg.m_Updates[0].Startpos = 0;
             inFile.Close();

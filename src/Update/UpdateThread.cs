@@ -94,10 +94,10 @@ namespace Update
                 QuavinoProtocol.CommIDAddrs.COMM_ID_ADDR_NONE, QuavinoProtocol.CommIDSubaddrs.COMM_ID_SUBADDR_LOCAL);
 
         /// <summary>
-        /// Holds ten entries, and ResetUpdateInfo clears exactly ten. Every applIdx used must stay
-        /// below 10.
+        /// One entry per slot of the selection, and ResetUpdateInfo clears them all. Every applIdx
+        /// used must stay below MAX_NR_OF_UPDATES_FOR_EACH_FIRMWARE.
         /// </summary>
-        public UpdateInfo[] m_UpdateInfo  = new UpdateInfo[10];
+        public UpdateInfo[] m_UpdateInfo  = new UpdateInfo[UpdateConfig.MAX_NR_OF_UPDATES_FOR_EACH_FIRMWARE];
 
 
         /// <summary>
@@ -201,10 +201,10 @@ namespace Update
         /// Bit flags in UpdatesStruct.Flags. Exactly one of AVR, XSVF or flash file must be set.
         /// ZippedFlag may be combined with any of them.
         /// </summary>
-        private const int AVRApplication_Flag = 1;
-        private const int XSVFApplication_Flag = 2;
-        private const int ZippedFlag = 4;
-        private const int FlashFileFlag = 8;
+        private const int AVRApplication_Flag = UpdateConfig.AVR;
+        private const int XSVFApplication_Flag = UpdateConfig.XSVF;
+        private const int ZippedFlag = UpdateConfig.COMPRESS;
+        private const int FlashFileFlag = UpdateConfig.FLASH_FILE;
 
         private enum UPLINK_CMDS
         {
@@ -920,7 +920,7 @@ namespace Update
 
         private void ResetUpdateInfo()
         {
-            for(int i=0;i<10;i++)
+            for(int i=0;i<UpdateConfig.MAX_NR_OF_UPDATES_FOR_EACH_FIRMWARE;i++)
             {
                 m_UpdateInfo[i].Progress = 0;
                 m_UpdateInfo[i].StatusMsg = "";
