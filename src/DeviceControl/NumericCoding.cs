@@ -195,8 +195,8 @@ namespace DeviceControl
 			str = "";
 			// Packs a 12-bit value, high 6 bits first, so 65 becomes "11". Bits above 12 are
 			// dropped.
-			str += Convert.ToChar (encode_base_64 (((byte)(val >> 6))));
-			str += Convert.ToChar (encode_base_64 (((byte)(val))));
+			str += encode_base_64 (val >> 6);
+			str += encode_base_64 (val);
 		}
 
 

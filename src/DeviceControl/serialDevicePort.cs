@@ -166,15 +166,12 @@ namespace DeviceControl
 				// Timeout is restored.
 				serialPort.ReadTimeout = 3000;
 				line = serialPort.ReadLine ();
-				int b = serialPort.BytesToRead;
 			}
 			catch (TimeoutException)
 			{}
 			finally {
 				serialPort.ReadTimeout = timeout;
 			}
-
-			int c = serialPort.BytesToRead;
 
 			return line;
 		}

@@ -717,7 +717,7 @@ namespace DrabeLix
       int prefixLen = Data.Length + 1/*'A'|'R'*/;
 
             if (!SendCommandAndWaitForAnswer(DestCommAddr,
-                                        CmdIds.ReadRegId, Data.ToString(), out RxStr) )
+                                        CmdIds.ReadRegId, Data, out RxStr) )
             {
                 return false;
             }
@@ -1388,7 +1388,7 @@ namespace DrabeLix
                     {
                         if (pendingCmd.handler == null)
                         {
-                            string TxStr = new string(pendingCmd.data.ToCharArray());
+                            string TxStr = pendingCmd.data;
 
                             // The stored command still carries the dest+src header. Stripping it
                             // with the send-side offset exposes the command letter for the

@@ -85,7 +85,7 @@ namespace DrabeLix
 
 			while ( nWritten < maxCount && nRead < availableBytes) {
 
-				ch = (int)buf[offset + nRead++];
+				ch = buf[offset + nRead++];
 				endBuf[nWritten++] = (byte)ch;
 
 				if (ch == lastC)	/* suspected run */ {
@@ -98,7 +98,7 @@ namespace DrabeLix
 
 					while ( nWritten < maxCount && nRead < availableBytes) {
 
-						ch = (int)buf[offset + nRead++];
+						ch = buf[offset + nRead++];
 
 						if (ch == lastC) {
 							repetitions++;

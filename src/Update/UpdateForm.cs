@@ -114,8 +114,6 @@ namespace Update
         bool OpenFileAndReadHeader()
         {
             ulong _crc = 0;
-            byte[] AppName = new byte[300];
-            byte[] DLVersion = new byte[100];
             ulong NrOfAppl;
             ulong i;
             bool ok;
@@ -189,7 +187,7 @@ namespace Update
                             m_UpdateConfig.m_Updates[j] = upd;
                             j++;
                         }
-                        m_UpdateConfig.m_NrOfUpdates = (int)j;
+                        m_UpdateConfig.m_NrOfUpdates = j;
 
                         if (!ReadUpdatePositions())
                         {

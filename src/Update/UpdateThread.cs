@@ -938,7 +938,6 @@ namespace Update
         private bool UpdateFlashFile(UpdateConfig.UpdatesStruct update)
         //------------------------------*************s************************-----------------------------------------------------
         {
-            bool retVal = true;
             if (protocol == null)
             {
                 protocol = new QuavinoProtocol(serialDevicePort.Instance);
@@ -957,8 +956,7 @@ namespace Update
             updateStream.Read(data, 0, (int)(update.Size - 16));
             // bCancel is passed by reference so the protocol sees cancel requests made during the
             // write.
-            retVal = protocol.WriteFlashFile(suffix, data, new QuavinoProtocol.ProgressHandler(MyProgressHandler), ref bCancel);
-            return retVal;
+            return protocol.WriteFlashFile(suffix, data, new QuavinoProtocol.ProgressHandler(MyProgressHandler), ref bCancel);
         }
 
         /// <summary>
