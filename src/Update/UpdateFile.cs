@@ -84,7 +84,7 @@ namespace Update
 		public bool GetFileVersion(out string version, out UPDATEFILE_VERSION updatefileVersion)
 		{
 			int ret = 0;
-			int x;
+			int versionLength;
 			byte[] Buffer = new byte[300];
 			byte[] Buffer2 = new byte[100];
 
@@ -100,9 +100,9 @@ namespace Update
 
 			// The version text starts right after the ID and runs up to the CR, e.g. "V1.02".
 			stream.Seek(UPDATEFILE_ID.Length, SeekOrigin.Begin);
-			if (GetChunk(Buffer2, '\r', out x))
+			if (GetChunk(Buffer2, '\r', out versionLength))
 			{
-				version = Encoding.UTF8.GetString(Buffer2, 0, x);
+				version = Encoding.UTF8.GetString(Buffer2, 0, versionLength);
 			}
 			// An unknown version string still returns true. updatefileVersion then stays
 			// NR_OF_VALID_VERSIONS.

@@ -541,7 +541,7 @@ namespace Update
         //------------------------------*************************************-----------------------------------------------------
         {
 
-            int e,j;
+            int blockLength,j;
             ulong TimeoutCnt;
             bool bProcCompleted;
             DOWNLINK_ANSWERS procAnswer;
@@ -779,7 +779,7 @@ namespace Update
                     }
                     break;
                 case UpdateConfig.APPLICATIONTYPS.AVR_APPLICATION:
-                    e=0;
+                    blockLength=0;
                     procAnswer = DOWNLINK_ANSWERS.ERR_OK;
                     do
                     {
@@ -789,7 +789,7 @@ namespace Update
                             return;
                         }
                         // A new block is read only after ERR_OK. After ERR_CRC the same buf and
-                        // length e are sent again.
+                        // blockLength are sent again.
                         if (procAnswer==DOWNLINK_ANSWERS.ERR_OK)
                         {
                             for(j=0;j<2;j++)
@@ -804,13 +804,13 @@ namespace Update
                             // Each block starts with its payload length, high byte first,
                             // excluding the two length bytes. For example, 0x01 0x00 gives 256 + 2
                             // = 258 bytes. The block must fit into the 1000-byte buf.
-                            e = 256*buf[0] + buf[1] + 2;
-                            if (e > buf.Length)
+                            blockLength = 256*buf[0] + buf[1] + 2;
+                            if (blockLength > buf.Length)
                             {
                                 ErrorFileformatCancelUpdate();
                                 return;
                             }
-                            for(j=2;j<e;j++)
+                            for(j=2;j<blockLength;j++)
                             {
                                 if (!ReadUpdateByte(out buf[j]))
                                 {
@@ -823,7 +823,7 @@ namespace Update
                             SetProgressUpdate(m_BytesRead);
                         }
 
-                        serialDevicePort.Instance.Write(buf,e);
+                        serialDevicePort.Instance.Write(buf,blockLength);
                         // Waits without resending, and also waits through timeouts until
                         // TestTargetAnswer gives up.
                         while((procAnswer=TestTargetAnswer(ref TimeoutCnt))==DOWNLINK_ANSWERS.ERR_WAIT)
